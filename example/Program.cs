@@ -24,15 +24,24 @@ namespace ExampleHost
             Application.Run(Start(args.Length > 0 ? args[0] : null));
         }
 
+        static Assembly gha;
+
         public static GH_DocumentEditor Start(string filePath)
         {
             RhinoDoc.Create(null);
-            var gha = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExtraButtons.gha"));
+            gha = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExtraButtons.gha"));
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) => new AssemblyName(e.Name).Name == gha.GetName().Name ? gha : null;
             foreach (var type in gha.GetTypes().Where(t => t.IsSubclassOf(typeof(GH_AssemblyPriority))))
                 ((GH_AssemblyPriority)Activator.CreateInstance(type)).PriorityLoad();
 
             var editor = new GH_DocumentEditor();
+            OpenExampleDocument(filePath);
+            return editor;
+        }
+
+        /// <summary>Shows a new document with one ReceiveText, one ReceiveCode in a group and one placeholder.</summary>
+        public static GH_Document OpenExampleDocument(string filePath)
+        {
             var doc = Instances.DocumentServer.AddNewDocument();
             doc.FilePath = filePath;
             Instances.ActiveCanvas.Document = doc;
@@ -44,7 +53,7 @@ namespace ExampleHost
             var group = new GH_Group();
             group.AddObject(code);
             doc.AddObjects(new IGH_DocumentObject[] { text, code, new GH_PlaceholderComponent(), group }, false);
-            return editor;
+            return doc;
         }
     }
 }

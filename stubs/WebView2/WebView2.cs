@@ -78,7 +78,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public WebView2()
         {
-            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.Selectable, true);
+            SetStyle(ControlStyles.UserPaint | ControlStyles.Selectable, true);
             BackColor = Color.White;
         }
 
@@ -96,14 +96,14 @@ namespace Microsoft.Web.WebView2.WinForms
                 "--disable-component-update --disable-sync --remote-debugging-port=0 " +
                 $"--user-data-dir=\"{environment.UserDataFolder}\" about:blank")
             { UseShellExecute = false, RedirectStandardError = true });
-            string endpoint = await Task.Run(() =>
+            var listening = new TaskCompletionSource<Uri>();
+            _ = Task.Run(() =>
             {
                 for (string line; (line = browser.StandardError.ReadLine()) != null;)
-                    if (line.StartsWith("DevTools listening on ")) return new Uri(line.Substring(22).Trim());
-                throw new InvalidOperationException("Chromium did not start.");
-            }).ContinueWith(t => $"http://{t.Result.Authority}/json/list");
-            browser.ErrorDataReceived += (s, e) => { };
-            browser.BeginErrorReadLine();
+                    if (line.StartsWith("DevTools listening on ")) listening.TrySetResult(new Uri(line.Substring(22).Trim()));
+                listening.TrySetException(new InvalidOperationException("Chromium did not start."));
+            });
+            string endpoint = $"http://{(await listening.Task).Authority}/json/list";
             string targets;
             using (var http = new HttpClient()) targets = await http.GetStringAsync(endpoint);
             var page = JArray.Parse(targets).First(t => (string)t["type"] == "page");
@@ -111,10 +111,11 @@ namespace Microsoft.Web.WebView2.WinForms
             await socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), CancellationToken.None);
             _ = Task.Run(ReceiveLoop);
             await Send("Page.enable");
+            await Send("Runtime.enable");
             await Send("Runtime.addBinding", new { name = "__webview2Post" });
             await Send("Page.addScriptToEvaluateOnNewDocument", new { source = Bridge });
             await Send("Fetch.enable", new { patterns = new[] { new { urlPattern = "http*" } } });
-            await Resize();
+            await SetViewport();
             await Send("Page.startScreencast", new { format = "png" });
             CoreWebView2 = new CoreWebView2(this);
         }
@@ -218,19 +219,19 @@ namespace Microsoft.Web.WebView2.WinForms
             else ui.Post(_ => { if (!IsDisposed) action(); }, null);
         }
 
-        Task Resize() =>
+        Task SetViewport() =>
             Send("Emulation.setDeviceMetricsOverride", new { width = Math.Max(1, Width), height = Math.Max(1, Height), deviceScaleFactor = 1, mobile = false });
 
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            if (socket != null) _ = Resize();
+            if (socket != null) _ = SetViewport();
         }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            if (frame != null) e.Graphics.DrawImageUnscaled(frame, 0, 0);
+            if (frame != null) e.Graphics.DrawImage(frame, new Rectangle(Point.Empty, frame.Size));
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
