@@ -73,7 +73,6 @@ namespace ExtraButtons
             addButton = new Button
             {
                 Text = "Add API Key",
-                DialogResult = DialogResult.OK,
                 Width = 120,
                 Location = new Point(10, 10)
             };

@@ -679,13 +679,14 @@ namespace ExtraButtons
 
         /// <summary>
         /// Turns editor ids back into the combo's display strings: "csharp" gives "C#", "json"
-        /// gives "JSON", "typescript" gives "Typescript".
+        /// gives "JSON", "typescript" gives "TypeScript".
         /// </summary>
         private string GetDisplayLanguage(string language)
         {
             if (language == "csharp") return "C#";
+            if (language == "typescript") return "TypeScript";
             if (string.IsNullOrEmpty(language)) return "";
-            return language == "html" || language == "css" || language == "json"
+            return language == "html" || language == "css" || language == "json" || language == "php"
                 ? language.ToUpper()
                 : char.ToUpper(language[0]) + language.Substring(1).ToLower();
         }

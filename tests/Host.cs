@@ -100,13 +100,16 @@ namespace ExtraButtons.Tests
         {
             Form box = null;
             WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.GetType().Name.Contains("MessageBox"))) != null);
-            return Ui(() =>
+            var text = Ui(() =>
             {
-                var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
                 box.Close();
-                return text;
+                return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
             });
+            Gone(box);
+            return text;
         }
+
+        public void Gone(Form form) => WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(form));
 
         public static System.Collections.Generic.IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
