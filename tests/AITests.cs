@@ -67,11 +67,17 @@ namespace ExtraButtons.Tests
             host.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string)r.Cells["Name"].Value == name));
         }
 
-        void Chat(Form monaco, string prompt) => Later(() =>
+        /// <summary>Sends the prompt once the previous reply has enabled Send again.</summary>
+        void Chat(Form monaco, string prompt)
         {
-            Host.All(monaco).OfType<TextBox>().Single(t => t.Multiline).Text = prompt;
-            ButtonOf(monaco, "Send").PerformClick();
-        });
+            var send = host.Ui(() => ButtonOf(monaco, "Send"));
+            host.WaitFor(() => send.Enabled);
+            Later(() =>
+            {
+                Host.All(monaco).OfType<TextBox>().Single(t => t.Multiline).Text = prompt;
+                send.PerformClick();
+            });
+        }
 
         [Fact]
         public void ChatWarnsWithoutProviderThenFillsEditorAndCanvasAndShowsARefusedKey()
@@ -91,6 +97,7 @@ namespace ExtraButtons.Tests
                 // As the README says: point the provider at the stand-in server in ai_settings.json.
                 File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace("https://generativelanguage.googleapis.com", prefix.TrimEnd('/')));
                 host.Ui(() => ButtonOf(settings, "Close").PerformClick());
+                host.Gone(settings);
                 Chat(monaco, "def f():\n    return 1");
                 host.WaitFor(() => (string)Host.Output(doc, "MC") == "def f():\n    return 1");
                 Assert.StartsWith("\"Here is the code:\\n```", MonacoEditorTests.Script(monaco, "editor.getValue()"));
@@ -98,6 +105,7 @@ namespace ExtraButtons.Tests
                 File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace("good-key", "bad-key"));
                 settings = OpenSettings(monaco);
                 host.Ui(() => ButtonOf(settings, "Close").PerformClick());
+                host.Gone(settings);
                 Chat(monaco, "y = 2");
                 Assert.StartsWith("Error getting AI response: Error getting AI completion: API request failed:", host.AnswerMessageBox("AI Error"));
             }

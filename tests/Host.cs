@@ -39,12 +39,13 @@ namespace ExtraButtons.Tests
         public void Ui(Action action) => editor.Invoke(action);
 
         /// <summary>Waits, with the UI running, until the condition holds on the UI thread.</summary>
-        public void WaitFor(Func<bool> condition, int seconds = 20)
+        public void WaitFor(Func<bool> condition, int seconds = 30)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!Ui(condition))
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                if (DateTime.Now > end)
+                    Assert.Fail("timed out; open: " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " " + f.Text).ToArray())));
                 Thread.Sleep(50);
             }
         }
@@ -106,6 +107,8 @@ namespace ExtraButtons.Tests
                 return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
             });
             Gone(box);
+            // Let the UI thread return from MessageBox.Show before the next action.
+            Thread.Sleep(300);
             return text;
         }
 

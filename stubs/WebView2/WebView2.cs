@@ -71,6 +71,7 @@ namespace Microsoft.Web.WebView2.WinForms
         readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> pending = new ConcurrentDictionary<int, TaskCompletionSource<JObject>>();
         readonly SemaphoreSlim sending = new SemaphoreSlim(1);
         Process browser;
+        string profile;
         ClientWebSocket socket;
         SynchronizationContext ui;
         int lastId;
@@ -90,11 +91,13 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CoreWebView2 != null) return;
             ui = SynchronizationContext.Current;
-            Directory.CreateDirectory(environment.UserDataFolder);
+            // A profile of its own for each control, so that a browser still shutting down never holds it.
+            profile = Path.Combine(environment.UserDataFolder, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(profile);
             browser = Process.Start(new ProcessStartInfo("chromium",
                 "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking " +
                 "--disable-component-update --disable-sync --remote-debugging-port=0 " +
-                $"--user-data-dir=\"{environment.UserDataFolder}\" about:blank")
+                $"--user-data-dir=\"{profile}\" about:blank")
             { UseShellExecute = false, RedirectStandardError = true });
             var listening = new TaskCompletionSource<Uri>();
             _ = Task.Run(() =>
@@ -285,6 +288,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 if (!browser.HasExited) browser.Kill();
                 browser.WaitForExit(5000);
                 browser = null;
+                try { Directory.Delete(profile, true); } catch (IOException) { }
             }
             base.Dispose(disposing);
         }
