@@ -141,16 +141,7 @@ namespace Grasshopper.GUI
 
 namespace Grasshopper.GUI.Canvas
 {
-    public class GH_CanvasDocumentChangedEventArgs : EventArgs
-    {
-        public GH_CanvasDocumentChangedEventArgs(GH_Document oldDocument, GH_Document newDocument)
-        {
-            OldDocument = oldDocument;
-            NewDocument = newDocument;
-        }
-        public GH_Document OldDocument { get; }
-        public GH_Document NewDocument { get; }
-    }
+    public class GH_CanvasDocumentChangedEventArgs : EventArgs { }
 
     public delegate void DocumentChangedEventHandler(GH_Canvas sender, GH_CanvasDocumentChangedEventArgs e);
 
@@ -172,15 +163,14 @@ namespace Grasshopper.GUI.Canvas
             get => document;
             set
             {
-                var old = document;
                 document = value;
-                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs(old, value));
+                DocumentChanged?.Invoke(this, new GH_CanvasDocumentChangedEventArgs());
                 Invalidate();
             }
         }
 
         /// <summary>Where the object at this position of the document is drawn.</summary>
-        public Rectangle BoxOf(int index)
+        Rectangle BoxOf(int index)
         {
             int columns = Math.Max(1, (Width - Gap) / (BoxWidth + Gap));
             return new Rectangle(Gap + index % columns * (BoxWidth + Gap), 70 + index / columns * (BoxHeight + Gap), BoxWidth, BoxHeight);

@@ -72,7 +72,6 @@ namespace Grasshopper.Kernel
         public string NickName { get; set; }
         public GH_Attributes Attributes { get; } = new GH_Attributes();
         public Guid InstanceGuid { get; } = Guid.NewGuid();
-        public GH_Document OnPingDocument() => Document;
         internal GH_Document Document { get; set; }
 
         /// <summary>A new object of the same kind and nickname, as Copy and Paste make.</summary>
@@ -226,11 +225,6 @@ namespace Grasshopper.Kernel
         public GH_UndoServer UndoServer { get; } = new GH_UndoServer();
         public int SolutionCount { get; private set; }
 
-        public void AddObject(IGH_DocumentObject obj, bool recordUndo)
-        {
-            AddObjects(new[] { obj }, recordUndo);
-        }
-
         public void AddObjects(IEnumerable<IGH_DocumentObject> added, bool recordUndo)
         {
             var list = added.ToList();
@@ -299,15 +293,7 @@ namespace Grasshopper.Kernel
 
     public class GH_DocumentServer
     {
-        readonly List<GH_Document> documents = new List<GH_Document>();
-        public int DocumentCount => documents.Count;
-
-        public GH_Document AddNewDocument()
-        {
-            var doc = new GH_Document();
-            documents.Add(doc);
-            return doc;
-        }
+        public GH_Document AddNewDocument() => new GH_Document();
     }
 
     public class GH_DocumentIO

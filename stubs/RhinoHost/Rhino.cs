@@ -98,8 +98,7 @@ namespace Rhino
         readonly RhinoDoc doc;
         internal ViewTable(RhinoDoc doc) { this.doc = doc; ActiveView = new RhinoView(doc); }
         public RhinoView ActiveView { get; }
-        public int RedrawCount { get; private set; }
-        public void Redraw() { RedrawCount++; doc.OnChanged(); }
+        public void Redraw() => doc.OnChanged();
     }
 
     public class RhinoView

@@ -67,6 +67,8 @@ namespace Microsoft.Web.WebView2.WinForms
             "__webview2Post(typeof m === 'string' ? m : JSON.stringify(m)); } };";
         static readonly JsonSerializerSettings IgnoreNulls = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
         static readonly Regex PackageFile = new Regex(@"/(monaco-editor)@[^/]+/([^?#]+)");
+        static readonly string NodeModules =
+            typeof(WebView2).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "NodeModules").Value;
 
         readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> pending = new ConcurrentDictionary<int, TaskCompletionSource<JObject>>();
         readonly SemaphoreSlim sending = new SemaphoreSlim(1);
@@ -199,8 +201,7 @@ namespace Microsoft.Web.WebView2.WinForms
         void Answer(string requestId, string url)
         {
             var match = PackageFile.Match(url);
-            string modules = typeof(WebView2).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "NodeModules").Value;
-            string path = match.Success ? Path.Combine(modules, match.Groups[1].Value, match.Groups[2].Value) : null;
+            string path = match.Success ? Path.Combine(NodeModules, match.Groups[1].Value, match.Groups[2].Value) : null;
             if (path == null || !File.Exists(path))
             {
                 _ = Send("Fetch.failRequest", new { requestId, errorReason = "InternetDisconnected" });
