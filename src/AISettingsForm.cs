@@ -168,7 +168,13 @@ namespace ExtraButtons
 
             var row = gridView.Rows[e.RowIndex];
             string name = row.Cells["Name"].Value?.ToString();
-            if (string.IsNullOrEmpty(name)) return;
+            if (string.IsNullOrEmpty(name))
+            {
+                // A cleared name is put back, so the grid keeps showing the name that is saved.
+                if (e.ColumnIndex == gridView.Columns["Name"].Index && !string.IsNullOrEmpty(editingName))
+                    row.Cells["Name"].Value = editingName;
+                return;
+            }
 
             // Handle selection
             if (e.ColumnIndex == gridView.Columns["IsSelected"].Index)

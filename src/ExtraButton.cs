@@ -103,7 +103,7 @@ namespace ExtraButtons
             try
             {
                 // An unsaved document may have no file path; any exception from the save or the
-                // conversion is swallowed below, and no copy is written.
+                // conversion is shown below, and no copy is written.
                 docIO.SaveQuiet(gha); // 使用SaveQuiet方法，如果需要可以使用SaveAs方法来保存到新的路径
 
                 var archive = new GH_IO.Serialization.GH_Archive();
@@ -112,8 +112,10 @@ namespace ExtraButtons
                     archive.WriteToFile(ghxPath, true, true);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show($"Error saving GHX: {ex.Message}", "Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

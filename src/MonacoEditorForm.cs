@@ -177,10 +177,9 @@ namespace ExtraButtons
                 };
 
                 languageCombo.Items.AddRange(new object[] { "JSON", "HTML", "CSS", "TypeScript", "C#", "Java", "PHP", "Python" });
-                // Setting the index here fires no language change, because the handler is attached
-                // further down; the editor keeps its page default until the user picks another
-                // item.
-                languageCombo.SelectedIndex = 0;
+                // Setting the selection here fires no language change, because the handler is
+                // attached further down; the list starts on the page's default language.
+                languageCombo.SelectedItem = GetDisplayLanguage(currentLanguage);
 
                 // Stays off until navigation succeeds and the current language is in
                 // formattableLanguages.
@@ -327,10 +326,10 @@ namespace ExtraButtons
                 Dock = DockStyle.Fill
             };
 
-            helpPanel.Controls.Add(headerPanel);
-            // Header is added first so, among docked siblings, the fill-docked help view takes the
-            // space below the 40-pixel header.
             helpPanel.Controls.Add(helpWebView);
+            // Docking runs from the last added control, so the header is added last and the
+            // fill-docked help view takes the space below the 40-pixel header.
+            helpPanel.Controls.Add(headerPanel);
 
             this.Resize += (s, e) => UpdateHelpPanelPosition();
         }
@@ -601,7 +600,15 @@ namespace ExtraButtons
                     // deserialized to strip the quotes and escapes before writing.
                     string jsonResult = await webView.ExecuteScriptAsync("editor.getValue()");
                     string code = JsonConvert.DeserializeObject<string>(jsonResult);
-                    File.WriteAllText(dialog.FileName, code);
+                    try
+                    {
+                        File.WriteAllText(dialog.FileName, code);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show($"Error saving file: {ex.Message}", "Error",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
                 }
             }
         }
@@ -616,7 +623,17 @@ namespace ExtraButtons
 
                 if (dialog.ShowDialog() == DialogResult.OK)
                 {
-                    string code = File.ReadAllText(dialog.FileName);
+                    string code;
+                    try
+                    {
+                        code = File.ReadAllText(dialog.FileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show($"Error loading file: {ex.Message}", "Error",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                     string extension = Path.GetExtension(dialog.FileName).ToLowerInvariant();
 
                     // Unknown extensions give "plaintext", which has no combo entry, so the combo
@@ -802,8 +819,8 @@ namespace ExtraButtons
 
         /// <summary>
         /// Only the first fenced block is taken. For "x ```py\nprint(1)\n``` y", the text between
-        /// the fences trims to "py\nprint(1)", and the one-word first line "py" is dropped, giving
-        /// "print(1)".
+        /// the fences is "py\nprint(1)\n", and the one-word label "py" on the fence's line is
+        /// dropped, giving "print(1)".
         /// </summary>
         private string ExtractCodeBlocks(string response)
         {
@@ -818,17 +835,17 @@ namespace ExtraButtons
             int blockEnd = response.IndexOf("```", blockContentStart);
             if (blockEnd == -1) return codeOnly; // no closing fence
 
-            // Extract and trim whitespace
+            // Extract and trim trailing whitespace; the start is trimmed once the label is off
             int codeStart = blockStart + "```".Length;
-            string code = response.Substring(codeStart, blockEnd - codeStart).Trim();
+            string code = response.Substring(codeStart, blockEnd - codeStart).TrimEnd();
 
             // Remove optional language label on the first line
             int firstNewline = code.IndexOf('\n');
             if (firstNewline != -1)
             {
                 string maybeLang = code.Substring(0, firstNewline).Trim();
-                // A first line with no spaces is treated as a language label, so a one-line code
-                // sample followed by more lines loses that first line.
+                // Only text on the opening fence's own line is a label; an unlabelled block
+                // starts with a newline, so its first code line is kept.
                 if (!maybeLang.Contains(" ") && !string.IsNullOrWhiteSpace(maybeLang))
                 {
                     code = code.Substring(firstNewline + 1);

@@ -141,7 +141,9 @@ namespace ExtraButtons
                     {
                         // Replaces the whole box font; any per-run formatting loaded from RTF
                         // keeps its own size.
+                        Font oldFont = textBox.Font;
                         textBox.Font = new Font(textBox.Font.FontFamily, size);
+                        oldFont.Dispose();
                     }
                 };
 
@@ -204,14 +206,22 @@ namespace ExtraButtons
 
                     if (dialog.ShowDialog() == DialogResult.OK)
                     {
-                    // Only .rtf keeps formatting; every other extension is written as plain text.
-                    if (Path.GetExtension(dialog.FileName).ToLower() == ".rtf")
+                    try
                     {
-                        textBox.SaveFile(dialog.FileName, RichTextBoxStreamType.RichText);
+                        // Only .rtf keeps formatting; every other extension is written as plain text.
+                        if (Path.GetExtension(dialog.FileName).ToLower() == ".rtf")
+                        {
+                            textBox.SaveFile(dialog.FileName, RichTextBoxStreamType.RichText);
+                        }
+                        else
+                        {
+                            File.WriteAllText(dialog.FileName, textBox.Text);
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        File.WriteAllText(dialog.FileName, textBox.Text);
+                        MessageBox.Show($"Error saving file: {ex.Message}", "Error",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             }
@@ -225,15 +235,23 @@ namespace ExtraButtons
                     
                     if (dialog.ShowDialog() == DialogResult.OK)
                     {
-                    if (Path.GetExtension(dialog.FileName).ToLower() == ".rtf")
+                    try
                     {
-                        textBox.LoadFile(dialog.FileName, RichTextBoxStreamType.RichText);
+                        if (Path.GetExtension(dialog.FileName).ToLower() == ".rtf")
+                        {
+                            textBox.LoadFile(dialog.FileName, RichTextBoxStreamType.RichText);
+                        }
+                        else
+                        {
+                            // Loading replaces the text, which raises TextChanged and sends the
+                            // new content at once.
+                            textBox.Text = File.ReadAllText(dialog.FileName);
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        // Loading replaces the text, which raises TextChanged and sends the new
-                        // content at once.
-                        textBox.Text = File.ReadAllText(dialog.FileName);
+                        MessageBox.Show($"Error loading file: {ex.Message}", "Error",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             }

@@ -52,6 +52,14 @@ namespace ExtraButtons.Tests
             return WaitForm(typeof(AISettingsForm));
         }
 
+        /// <summary>Closes the dialog and waits until the editor has read the settings again.</summary>
+        void CloseSettings(Form monaco, Form settings)
+        {
+            var read = host.Ui(() => MonacoEditorTests.Field(monaco, "aiSettings"));
+            host.Ui(() => ButtonOf(settings, "Close").PerformClick());
+            host.WaitFor(() => MonacoEditorTests.Field(monaco, "aiSettings") != read);
+        }
+
         void AddProvider(Form settings, string name, string key)
         {
             Later(() => ButtonOf(settings, "Add API Key").PerformClick());
@@ -96,16 +104,14 @@ namespace ExtraButtons.Tests
                 AddProvider(settings, "Local", "good-key");
                 // As the README says: point the provider at the stand-in server in ai_settings.json.
                 File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace("https://generativelanguage.googleapis.com", prefix.TrimEnd('/')));
-                host.Ui(() => ButtonOf(settings, "Close").PerformClick());
-                host.Gone(settings);
+                CloseSettings(monaco, settings);
                 Chat(monaco, "def f():\n    return 1");
                 host.WaitFor(() => (string)Host.Output(doc, "MC") == "def f():\n    return 1");
                 Assert.StartsWith("\"Here is the code:\\n```", MonacoEditorTests.Script(monaco, "editor.getValue()"));
 
                 File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace("good-key", "bad-key"));
                 settings = OpenSettings(monaco);
-                host.Ui(() => ButtonOf(settings, "Close").PerformClick());
-                host.Gone(settings);
+                CloseSettings(monaco, settings);
                 Chat(monaco, "y = 2");
                 Assert.StartsWith("Error getting AI response: Error getting AI completion: API request failed:", host.AnswerMessageBox("AI Error"));
             }

@@ -43,6 +43,10 @@ namespace ExtraButtons.Tests
             var format = Tool(form, "Format Document");
             host.Ui(() => Host.Button("Open Monaco CodeEditor").PerformClick());
             Assert.Single(host.Ui(() => Application.OpenForms.OfType<MonacoEditorForm>().ToList()));
+            // Before any pick, the list names the page's language, and edits go out under it.
+            Script(form, "setEditorContent('<p>hi</p>')");
+            host.WaitFor(() => (string)Host.Output(doc, "MC") == "<p>hi</p>");
+            Assert.Equal("HTML", host.Ui(() => ((Grasshopper.Kernel.GH_Component)Host.Find(doc, "MC")).Message));
 
             host.Ui(() => combo.SelectedItem = "Python");
             host.WaitFor(() => Script(form, "editor.getModel().getLanguageId()") == "\"python\"");
