@@ -27,29 +27,29 @@ namespace ExtraButtons
         /// later changes made through the unit buttons or combo box.
         /// </summary>
         private static Rhino.UnitSystem activeunit = Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem;
-        private static ToolStripMenuItem toolStripMenuItem10 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem9 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem8 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem7 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem6 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem5 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem4 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem3 = new ToolStripMenuItem();
-        private static ToolStripMenuItem toolStripMenuItem2 = new ToolStripMenuItem();
-        private static ToolStripSplitButton toolStripSplitButton2 = new ToolStripSplitButton();
-        private static ToolStripTextBox toolStripTextBox2 = new ToolStripTextBox();
-        private static ToolStripSplitButton toolStripSplitButton1 = new ToolStripSplitButton();
-        private static ToolStripMenuItem vToolStripMenuItem10 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem9 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem8 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem7 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem6 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem5 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem4 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem3 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem2 = new ToolStripMenuItem();
-        private static ToolStripMenuItem vToolStripMenuItem1 = new ToolStripMenuItem();
-        private static ToolStripSplitButton toolStripDropDownButton1 = new ToolStripSplitButton();
+        private static ToolStripMenuItem yardsMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem feetMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem inchesMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem milesMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem kilometersMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem metersMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem decimetersMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem centimetersMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem millimetersMenuItem = new ToolStripMenuItem();
+        private static ToolStripSplitButton unitButton = new ToolStripSplitButton();
+        private static ToolStripTextBox toleranceTextBox = new ToolStripTextBox();
+        private static ToolStripSplitButton toleranceButton = new ToolStripSplitButton();
+        private static ToolStripMenuItem raytracedMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem arcticMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem penMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem artisticMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem technicalMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem xRayMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem ghostedMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem renderedMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem shadedMenuItem = new ToolStripMenuItem();
+        private static ToolStripMenuItem wireframeMenuItem = new ToolStripMenuItem();
+        private static ToolStripSplitButton displayModeButton = new ToolStripSplitButton();
         /// <summary>
         /// Unit_list and Unit_string are matched by index, and both the unit split button's items
         /// and the unit combo box assume the same order, so a unit added or reordered here must be
@@ -62,7 +62,7 @@ namespace ExtraButtons
         /// pickers. It is toggled only by the "Enable Scale" label, so it starts false on every
         /// load.
         /// </summary>
-        private static bool bool_ = false;
+        private static bool enableScale = false;
         /// <summary>
         /// These hold whatever the last selected object reported in HideDisableState. Because each
         /// pass overwrites them, they reflect only one object, not the whole selection.
@@ -85,11 +85,10 @@ namespace ExtraButtons
         private static void SaveGHX()
         {
             var doc = Instances.ActiveCanvas.Document;
-            string gha = doc.FilePath;
-            string ghx = ".ghx";
+            string ghPath = doc.FilePath;
 
             // 获取.ghx文件路径
-            string ghxPath = Path.ChangeExtension(gha, ghx);
+            string ghxPath = Path.ChangeExtension(ghPath, ".ghx");
 
             // 将Grasshopper定义序列化为XML
             GH_DocumentIO docIO = new GH_DocumentIO();
@@ -104,10 +103,10 @@ namespace ExtraButtons
             {
                 // An unsaved document may have no file path; any exception from the save or the
                 // conversion is shown below, and no copy is written.
-                docIO.SaveQuiet(gha); // 使用SaveQuiet方法，如果需要可以使用SaveAs方法来保存到新的路径
+                docIO.SaveQuiet(ghPath); // 使用SaveQuiet方法，如果需要可以使用SaveAs方法来保存到新的路径
 
                 var archive = new GH_IO.Serialization.GH_Archive();
-                if (archive.ReadFromFile(gha))
+                if (archive.ReadFromFile(ghPath))
                 {
                     archive.WriteToFile(ghxPath, true, true);
                 }
@@ -131,17 +130,17 @@ namespace ExtraButtons
 
             if (menuStrip != null)
             {
-                ToolStripMenuItem editMenu = menuStrip.Items[mnu] as ToolStripMenuItem;
-                if (editMenu != null)
+                ToolStripMenuItem menu = menuStrip.Items[mnu] as ToolStripMenuItem;
+                if (menu != null)
                 {
-                    ToolStripMenuItem recomputeMenuItem = editMenu.DropDownItems[id] as ToolStripMenuItem; // recompute是編輯菜單中的第一個子菜單項 0; 刪除delete是第9個選項
+                    ToolStripMenuItem menuItem = menu.DropDownItems[id] as ToolStripMenuItem; // recompute是編輯菜單中的第一個子菜單項 0; 刪除delete是第9個選項
 
                     // Disabled items are skipped, so a command with nothing to act on, such as
                     // copy with an empty selection, has no effect.
-                    if (recomputeMenuItem != null && recomputeMenuItem.Enabled)
+                    if (menuItem != null && menuItem.Enabled)
                     {
                         // 直接执行 recompute 菜单项的单击事件帮助方法
-                        recomputeMenuItem.PerformClick();
+                        menuItem.PerformClick();
                     }
                 }
             }
@@ -347,7 +346,7 @@ namespace ExtraButtons
             int size = 32;
             // This docks the toolbar along the top at the old toolbar's width, so the direction
             // button's first click compares equal layout styles and switches to vertical.
-            ao(DockStyle.Top, oldToolbar.Width, size, oldToolbar.LayoutStyle, true);
+            SetDock(DockStyle.Top, oldToolbar.Width, size, oldToolbar.LayoutStyle, true);
 
             #region Resources
 
@@ -375,8 +374,8 @@ namespace ExtraButtons
             Image ahold = Properties.Resources.hold;
 
             // lockunlock
-            Image apub1 = Properties.Resources.cl;
-            Image apub2 = Properties.Resources.cunl;
+            Image lockCompsImage = Properties.Resources.cl;
+            Image unlockCompsImage = Properties.Resources.cunl;
 
             // toggle subD
             Image subd = Properties.Resources.subdtog;
@@ -416,180 +415,180 @@ namespace ExtraButtons
             ////////////////////////////////////// 按钮属性 ////////////////////////////////////////
 
             // wireframe toggler
-            toolStripDropDownButton1.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            toolStripDropDownButton1.DropDownItems.AddRange(new ToolStripItem[] {
-            vToolStripMenuItem1,
-            vToolStripMenuItem2,
-            vToolStripMenuItem3,
-            vToolStripMenuItem4,
-            vToolStripMenuItem5,
-            vToolStripMenuItem6,
-            vToolStripMenuItem7,
-            vToolStripMenuItem8,
-            vToolStripMenuItem9,
-            vToolStripMenuItem10});
+            displayModeButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
+            displayModeButton.DropDownItems.AddRange(new ToolStripItem[] {
+            wireframeMenuItem,
+            shadedMenuItem,
+            renderedMenuItem,
+            ghostedMenuItem,
+            xRayMenuItem,
+            technicalMenuItem,
+            artisticMenuItem,
+            penMenuItem,
+            arcticMenuItem,
+            raytracedMenuItem});
 
-            toolStripDropDownButton1.Image = Properties.Resources.wire;
-            toolStripDropDownButton1.ImageTransparentColor = Color.Magenta;
-            toolStripDropDownButton1.Size = new Size(32, 22);
-            toolStripDropDownButton1.ToolTipText = "Wireframe";
+            displayModeButton.Image = Properties.Resources.wire;
+            displayModeButton.ImageTransparentColor = Color.Magenta;
+            displayModeButton.Size = new Size(32, 22);
+            displayModeButton.ToolTipText = "Wireframe";
 
             // All ten menu items share this handler; each one finds its own index at click time,
             // so the order passed to AddRange above is the index sent to ChangeDisplayMode.
-            foreach (ToolStripMenuItem menuItem in toolStripDropDownButton1.DropDownItems)
+            foreach (ToolStripMenuItem menuItem in displayModeButton.DropDownItems)
             {
                 menuItem.Click += (s, e) =>
                 {
                     if (s is ToolStripMenuItem clickedItem)
                     {
                         // 更新按钮外观
-                        toolStripDropDownButton1.Image = clickedItem.Image;
-                        toolStripDropDownButton1.ToolTipText = clickedItem.Text;
-                        foreach (ToolStripMenuItem item in toolStripDropDownButton1.DropDownItems)
+                        displayModeButton.Image = clickedItem.Image;
+                        displayModeButton.ToolTipText = clickedItem.Text;
+                        foreach (ToolStripMenuItem item in displayModeButton.DropDownItems)
                         {
                             // This keeps exactly one item checked, the clicked one.
                             item.Checked = (item == clickedItem);
                         }
-                        int selectedIndex = toolStripDropDownButton1.DropDownItems.IndexOf(clickedItem);
+                        int selectedIndex = displayModeButton.DropDownItems.IndexOf(clickedItem);
                         ChangeDisplayMode(selectedIndex);
                         Rhino.RhinoDoc.ActiveDoc.Views.ActiveView.Redraw();
                     }
                 };
             }
 
-            vToolStripMenuItem1.Image = Properties.Resources.wire;
-            vToolStripMenuItem1.Size = new Size(129, 22);
-            vToolStripMenuItem1.Text = "Wireframe";
+            wireframeMenuItem.Image = Properties.Resources.wire;
+            wireframeMenuItem.Size = new Size(129, 22);
+            wireframeMenuItem.Text = "Wireframe";
 
-            vToolStripMenuItem2.Image = Properties.Resources.shaded;
-            vToolStripMenuItem2.Size = new Size(129, 22);
-            vToolStripMenuItem2.Text = "Shaded";
+            shadedMenuItem.Image = Properties.Resources.shaded;
+            shadedMenuItem.Size = new Size(129, 22);
+            shadedMenuItem.Text = "Shaded";
 
-            vToolStripMenuItem3.Image = Properties.Resources.rendered;
-            vToolStripMenuItem3.Size = new Size(129, 22);
-            vToolStripMenuItem3.Text = "Rendered";
+            renderedMenuItem.Image = Properties.Resources.rendered;
+            renderedMenuItem.Size = new Size(129, 22);
+            renderedMenuItem.Text = "Rendered";
 
-            vToolStripMenuItem4.Image = Properties.Resources.ghosted;
-            vToolStripMenuItem4.Size = new Size(129, 22);
-            vToolStripMenuItem4.Text = "Ghosted";
+            ghostedMenuItem.Image = Properties.Resources.ghosted;
+            ghostedMenuItem.Size = new Size(129, 22);
+            ghostedMenuItem.Text = "Ghosted";
 
-            vToolStripMenuItem5.Image = Properties.Resources.xray;
-            vToolStripMenuItem5.Size = new Size(129, 22);
-            vToolStripMenuItem5.Text = "X-Ray";
+            xRayMenuItem.Image = Properties.Resources.xray;
+            xRayMenuItem.Size = new Size(129, 22);
+            xRayMenuItem.Text = "X-Ray";
 
-            vToolStripMenuItem6.Image = Properties.Resources.technical;
-            vToolStripMenuItem6.Size = new Size(129, 22);
-            vToolStripMenuItem6.Text = "Technical";
+            technicalMenuItem.Image = Properties.Resources.technical;
+            technicalMenuItem.Size = new Size(129, 22);
+            technicalMenuItem.Text = "Technical";
 
-            vToolStripMenuItem7.Image = Properties.Resources.artistic;
-            vToolStripMenuItem7.Size = new Size(129, 22);
-            vToolStripMenuItem7.Text = "Artistic";
+            artisticMenuItem.Image = Properties.Resources.artistic;
+            artisticMenuItem.Size = new Size(129, 22);
+            artisticMenuItem.Text = "Artistic";
 
-            vToolStripMenuItem8.Image = Properties.Resources.pen;
-            vToolStripMenuItem8.Size = new Size(129, 22);
-            vToolStripMenuItem8.Text = "Pen";
+            penMenuItem.Image = Properties.Resources.pen;
+            penMenuItem.Size = new Size(129, 22);
+            penMenuItem.Text = "Pen";
 
-            vToolStripMenuItem9.Image = Properties.Resources.arctic;
-            vToolStripMenuItem9.Size = new Size(129, 22);
-            vToolStripMenuItem9.Text = "Arctic";
+            arcticMenuItem.Image = Properties.Resources.arctic;
+            arcticMenuItem.Size = new Size(129, 22);
+            arcticMenuItem.Text = "Arctic";
 
-            vToolStripMenuItem10.Image = Properties.Resources.raytraced;
-            vToolStripMenuItem10.Size = new Size(129, 22);
-            vToolStripMenuItem10.Text = "Raytraced";
+            raytracedMenuItem.Image = Properties.Resources.raytraced;
+            raytracedMenuItem.Size = new Size(129, 22);
+            raytracedMenuItem.Text = "Raytraced";
 
             // unit setter
-            toolStripSplitButton2.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            toolStripSplitButton2.DropDownItems.AddRange(new ToolStripItem[] {
-            toolStripMenuItem2,
-            toolStripMenuItem3,
-            toolStripMenuItem4,
-            toolStripMenuItem5,
-            toolStripMenuItem6,
-            toolStripMenuItem7,
-            toolStripMenuItem8,
-            toolStripMenuItem9,
-            toolStripMenuItem10});
+            unitButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
+            unitButton.DropDownItems.AddRange(new ToolStripItem[] {
+            millimetersMenuItem,
+            centimetersMenuItem,
+            decimetersMenuItem,
+            metersMenuItem,
+            kilometersMenuItem,
+            milesMenuItem,
+            inchesMenuItem,
+            feetMenuItem,
+            yardsMenuItem});
 
-            toolStripSplitButton2.Image = Properties.Resources.unit2;
-            toolStripSplitButton2.ImageTransparentColor = Color.Magenta;
-            toolStripSplitButton2.Size = new Size(32, 22);
+            unitButton.Image = Properties.Resources.unit2;
+            unitButton.ImageTransparentColor = Color.Magenta;
+            unitButton.Size = new Size(32, 22);
             string unit = Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem.ToString();
-            toolStripSplitButton2.ToolTipText = "Unit: " + unit;
+            unitButton.ToolTipText = "Unit: " + unit;
 
-            foreach (ToolStripMenuItem menuItem in toolStripSplitButton2.DropDownItems)
+            foreach (ToolStripMenuItem menuItem in unitButton.DropDownItems)
             {
                 menuItem.Click += (s, e) =>
                 {
                     if (s is ToolStripMenuItem clickedItem)
                     {
                         // 更新按钮外观
-                        toolStripSplitButton2.ToolTipText = "Unit: " + clickedItem.Text;
-                        foreach (ToolStripMenuItem item in toolStripSplitButton2.DropDownItems)
+                        unitButton.ToolTipText = "Unit: " + clickedItem.Text;
+                        foreach (ToolStripMenuItem item in unitButton.DropDownItems)
                         {
                             item.Checked = (item == clickedItem);
                         }
                         // The clicked item's index selects from Unit_list, so the nine items added
                         // above must stay in the same order as that list (mm through yd).
-                        int selectedIndex = toolStripSplitButton2.DropDownItems.IndexOf(clickedItem);
+                        int selectedIndex = unitButton.DropDownItems.IndexOf(clickedItem);
                         // The second argument is the "Enable Scale" flag at click time, not at
                         // setup time.
-                        Rhino.RhinoDoc.ActiveDoc.AdjustModelUnitSystem(Unit_list[selectedIndex], bool_);
+                        Rhino.RhinoDoc.ActiveDoc.AdjustModelUnitSystem(Unit_list[selectedIndex], enableScale);
                         Rhino.RhinoDoc.ActiveDoc.Views.Redraw();
                     }
                 };
             }
 
-            toolStripMenuItem2.Size = new Size(96, 22);
-            toolStripMenuItem2.Text = "mm";
+            millimetersMenuItem.Size = new Size(96, 22);
+            millimetersMenuItem.Text = "mm";
 
-            toolStripMenuItem3.Size = new Size(96, 22);
-            toolStripMenuItem3.Text = "cm";
+            centimetersMenuItem.Size = new Size(96, 22);
+            centimetersMenuItem.Text = "cm";
 
-            toolStripMenuItem4.Size = new Size(96, 22);
-            toolStripMenuItem4.Text = "dm";
+            decimetersMenuItem.Size = new Size(96, 22);
+            decimetersMenuItem.Text = "dm";
 
-            toolStripMenuItem5.Size = new Size(96, 22);
-            toolStripMenuItem5.Text = "m";
+            metersMenuItem.Size = new Size(96, 22);
+            metersMenuItem.Text = "m";
 
-            toolStripMenuItem6.Size = new Size(96, 22);
-            toolStripMenuItem6.Text = "km";
+            kilometersMenuItem.Size = new Size(96, 22);
+            kilometersMenuItem.Text = "km";
 
-            toolStripMenuItem7.Size = new Size(96, 22);
-            toolStripMenuItem7.Text = "mi";
+            milesMenuItem.Size = new Size(96, 22);
+            milesMenuItem.Text = "mi";
 
-            toolStripMenuItem8.Size = new Size(96, 22);
-            toolStripMenuItem8.Text = "in";
+            inchesMenuItem.Size = new Size(96, 22);
+            inchesMenuItem.Text = "in";
 
-            toolStripMenuItem9.Size = new Size(96, 22);
-            toolStripMenuItem9.Text = "ft";
+            feetMenuItem.Size = new Size(96, 22);
+            feetMenuItem.Text = "ft";
 
-            toolStripMenuItem10.Size = new Size(96, 22);
-            toolStripMenuItem10.Text = "yd";
+            yardsMenuItem.Size = new Size(96, 22);
+            yardsMenuItem.Text = "yd";
 
             // tolerance setter
-            toolStripSplitButton1.DisplayStyle = ToolStripItemDisplayStyle.Image;
-            toolStripSplitButton1.DropDownItems.AddRange(new ToolStripItem[] {
-                toolStripTextBox2});
+            toleranceButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
+            toleranceButton.DropDownItems.AddRange(new ToolStripItem[] {
+                toleranceTextBox});
 
-            toolStripSplitButton1.Image = Properties.Resources.tol;
-            toolStripSplitButton1.ImageTransparentColor = Color.Magenta;
-            toolStripSplitButton1.Size = new Size(32, 22);
+            toleranceButton.Image = Properties.Resources.tol;
+            toleranceButton.ImageTransparentColor = Color.Magenta;
+            toleranceButton.Size = new Size(32, 22);
             string tolerance = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance.ToString();
-            toolStripSplitButton1.ToolTipText = "Tolerance: " + tolerance;
+            toleranceButton.ToolTipText = "Tolerance: " + tolerance;
 
-            toolStripTextBox2.BorderStyle = BorderStyle.FixedSingle;
-            toolStripTextBox2.MaxLength = 10;
-            toolStripTextBox2.Size = new Size(100, 23);
-            toolStripTextBox2.Text = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance.ToString();
+            toleranceTextBox.BorderStyle = BorderStyle.FixedSingle;
+            toleranceTextBox.MaxLength = 10;
+            toleranceTextBox.Size = new Size(100, 23);
+            toleranceTextBox.Text = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance.ToString();
 
-            toolStripTextBox2.KeyPress += (s, e) =>
+            toleranceTextBox.KeyPress += (s, e) =>
             {
-                if (toolStripTextBox2.Focused)
+                if (toleranceTextBox.Focused)
                 {
                     // A dot is accepted only when text already exists and holds no dot yet, so
                     // "0.5" can be typed but ".5" and "1.2.3" cannot. The test looks at the whole
                     // text, not the caret position.
-                    if (e.KeyChar == '.' && toolStripTextBox2.Text.Length > 0 && !toolStripTextBox2.Text.Contains("."))
+                    if (e.KeyChar == '.' && toleranceTextBox.Text.Length > 0 && !toleranceTextBox.Text.Contains("."))
                     {
                         e.Handled = false;
                     }
@@ -601,13 +600,13 @@ namespace ExtraButtons
             // The tooltip changes even when parsing fails, so it can show text that was never
             // applied. TryParse uses the current culture, so in a culture whose decimal separator
             // is a comma, text such as "0.01" can parse to a different number or fail.
-            toolStripTextBox2.LostFocus += (s, e) =>
+            toleranceTextBox.LostFocus += (s, e) =>
             {
-                // update textbox2 content
-                toolStripSplitButton1.ToolTipText = "Tolerance: " + toolStripTextBox2.Text;
+                // show the text box content in the tooltip
+                toleranceButton.ToolTipText = "Tolerance: " + toleranceTextBox.Text;
 
                 // change tolerance
-                if (double.TryParse(toolStripTextBox2.Text, out double value))
+                if (double.TryParse(toleranceTextBox.Text, out double value))
                     Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance = value;
             };
 
@@ -621,15 +620,15 @@ namespace ExtraButtons
             ToolStripSeparator separator7 = new ToolStripSeparator() { Margin = new Padding(2, 0, 2, 0), Size = new Size(6, 40) };
             ToolStripButton newdocument = new ToolStripButton(newdoc) { Name = "New Document", ToolTipText = "New Document" };
 
-            ToolStripButton newghx = new ToolStripButton(ghx) { Name = "Save GHX", ToolTipText = "Save GHX" };
+            ToolStripButton saveGhx = new ToolStripButton(ghx) { Name = "Save GHX", ToolTipText = "Save GHX" };
             ToolStripButton disable = new ToolStripButton(unlock_) { ToolTipText = "Disable Solver" };
             ToolStripButton undo = new ToolStripButton(aundo) { ToolTipText = "Undo" };
             ToolStripButton redo = new ToolStripButton(aredo) { ToolTipText = "Redo" };
             ToolStripButton recomp = new ToolStripButton(acomp) { ToolTipText = "Recompute" };
             ToolStripButton delete = new ToolStripButton(adel) { ToolTipText = "Delete" };
-            ToolStripButton @lock = new ToolStripButton(apub1) { ToolTipText = "Lock" };
-            ToolStripButton unlock = new ToolStripButton(apub2) { ToolTipText = "Unlock" };
-            ToolStripButton del = new ToolStripButton(ahold) { ToolTipText = "Del Placeholders" };
+            ToolStripButton @lock = new ToolStripButton(lockCompsImage) { ToolTipText = "Lock" };
+            ToolStripButton unlock = new ToolStripButton(unlockCompsImage) { ToolTipText = "Unlock" };
+            ToolStripButton deletePlaceholders = new ToolStripButton(ahold) { ToolTipText = "Del Placeholders" };
             ToolStripButton copypaste = new ToolStripButton(copy) { ToolTipText = "Copy Paste" };
             ToolStripButton show = new ToolStripButton(showcom) { ToolTipText = "Show" };
             // This text is the state marker for the disable button's click handler, which compares
@@ -699,7 +698,7 @@ namespace ExtraButtons
                 }
             };
             // 保存成ghx
-            newghx.Click += (s, e) =>
+            saveGhx.Click += (s, e) =>
             {
                 SaveGHX();
 
@@ -855,7 +854,7 @@ namespace ExtraButtons
             };
 
             // delete ugly placeholders
-            del.Click += (s, e) =>
+            deletePlaceholders.Click += (s, e) =>
             {
                 delPlaceholders();
             };
@@ -875,7 +874,7 @@ namespace ExtraButtons
             };
 
             // Input
-            ToolStripTextBox input_ = new ToolStripTextBox()
+            ToolStripTextBox toleranceInput = new ToolStripTextBox()
             {
                 ToolTipText = "Tolerance",
                 AutoSize = false,
@@ -884,28 +883,28 @@ namespace ExtraButtons
                 Padding = new Padding(6, 0, 0, 0),
                 MaxLength = 8
             };
-            input_.Text = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance.ToString();
+            toleranceInput.Text = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance.ToString();
 
             // Checkbox
-            ToolStripLabel checked_ = new ToolStripLabel(off_);
-            checked_.Name = "Enable Scale";
-            checked_.Size = new Size(canvasToolbar.Height, canvasToolbar.Height);
+            ToolStripLabel enableScaleLabel = new ToolStripLabel(off_);
+            enableScaleLabel.Name = "Enable Scale";
+            enableScaleLabel.Size = new Size(canvasToolbar.Height, canvasToolbar.Height);
 
             // Combobox
-            ToolStripComboBox unit_ = new ToolStripComboBox("_comb")
+            ToolStripComboBox unitCombo = new ToolStripComboBox("_comb")
             {
                 AutoSize = false,
                 FlatStyle = FlatStyle.Standard,
                 Width = canvasToolbar.Height * 2
             };
-            unit_.DropDownStyle = ComboBoxStyle.DropDownList;
+            unitCombo.DropDownStyle = ComboBoxStyle.DropDownList;
             foreach (string unitName in Unit_string)
             {
-                unit_.Items.Add(unitName);
+                unitCombo.Items.Add(unitName);
             }
             // The selection is set before SelectedIndexChanged is attached, so startup does not
             // change the document's units to millimetres.
-            unit_.SelectedIndex = 0;
+            unitCombo.SelectedIndex = 0;
 
             // change toolbar direction
             direction.Click += (s, e) =>
@@ -916,46 +915,46 @@ namespace ExtraButtons
                 if (canvasToolbar.LayoutStyle == oldToolbar.LayoutStyle) // 更改 CanvasToolBar 的方位
                 {
 
-                    ao(DockStyle.Left, size + 10, Instances.ActiveCanvas.Height, ToolStripLayoutStyle.VerticalStackWithOverflow, false);
+                    SetDock(DockStyle.Left, size + 10, Instances.ActiveCanvas.Height, ToolStripLayoutStyle.VerticalStackWithOverflow, false);
 
                     // change buttons
                     direction.Image = hdirec;
                 }
                 else if (canvasToolbar.LayoutStyle == ToolStripLayoutStyle.VerticalStackWithOverflow)
                 {
-                    ao(DockStyle.Top, oldToolbar.Width, size, oldToolbar.LayoutStyle, true);
+                    SetDock(DockStyle.Top, oldToolbar.Width, size, oldToolbar.LayoutStyle, true);
                     direction.Image = vdirec;
                 };
             };
 
             // checkbox
-            checked_.Click += (s, e) =>
+            enableScaleLabel.Click += (s, e) =>
             {
-                if (!bool_)
+                if (!enableScale)
                 {
-                    checked_.Image = on_;
-                    bool_ = true;
+                    enableScaleLabel.Image = on_;
+                    enableScale = true;
                 }
-                else if (bool_)
+                else if (enableScale)
                 {
-                    checked_.Image = off_;
-                    bool_ = false;
+                    enableScaleLabel.Image = off_;
+                    enableScale = false;
                 }
             };
 
             // unit
-            unit_.SelectedIndexChanged += (s, e) =>
+            unitCombo.SelectedIndexChanged += (s, e) =>
             {
-                Rhino.RhinoDoc.ActiveDoc.AdjustModelUnitSystem(Unit_list[unit_.SelectedIndex], bool_);
+                Rhino.RhinoDoc.ActiveDoc.AdjustModelUnitSystem(Unit_list[unitCombo.SelectedIndex], enableScale);
                 Rhino.RhinoDoc.ActiveDoc.Views.Redraw();
             };
 
             // tolerance
-            input_.KeyPress += (s, e) =>
+            toleranceInput.KeyPress += (s, e) =>
             {
-                if (input_.Focused)
+                if (toleranceInput.Focused)
                 {
-                    if (e.KeyChar == '.' && input_.Text.Length > 0 && !input_.Text.Contains("."))
+                    if (e.KeyChar == '.' && toleranceInput.Text.Length > 0 && !toleranceInput.Text.Contains("."))
                     {
                         e.Handled = false;
                     }
@@ -963,11 +962,11 @@ namespace ExtraButtons
                 }
             };
 
-            input_.LostFocus += (s, e) =>
+            toleranceInput.LostFocus += (s, e) =>
             {
                 // Text that cannot be parsed, such as an empty box, leaves the tolerance
                 // unchanged.
-                if (double.TryParse(input_.Text, out double value))
+                if (double.TryParse(toleranceInput.Text, out double value))
                     Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance = value;
             };
 
@@ -977,8 +976,7 @@ namespace ExtraButtons
             command.Image = acommand;
 
             // RCP
-            Image RCP = Properties.Resources.rcp;
-            rcp.Image = RCP;
+            rcp.Image = Properties.Resources.rcp;
             rcp.ImageScaling = ToolStripItemImageScaling.SizeToFit;
             rcp.ToolTipText = "RCP Panel";
             rcp.Checked = false;
@@ -1108,7 +1106,7 @@ namespace ExtraButtons
             canvasToolbar.Items.Add(delete);
             canvasToolbar.Items.Add(recomp);
             canvasToolbar.Items.Add(disable);
-            canvasToolbar.Items.Add(del);
+            canvasToolbar.Items.Add(deletePlaceholders);
             canvasToolbar.Items.Add(separator4);
             canvasToolbar.Items.Add(@lock);
             canvasToolbar.Items.Add(unlock);
@@ -1118,11 +1116,11 @@ namespace ExtraButtons
             canvasToolbar.Items.Add(subdToggle);
             canvasToolbar.Items.Add(sunonoff);
             canvasToolbar.Items.Add(separator6);
-            canvasToolbar.Items.Add(toolStripDropDownButton1);
+            canvasToolbar.Items.Add(displayModeButton);
             canvasToolbar.Items.Add(separator7);
-            canvasToolbar.Items.Add(toolStripSplitButton1);
-            canvasToolbar.Items.Add(toolStripSplitButton2);
-            canvasToolbar.Items.Add(checked_);
+            canvasToolbar.Items.Add(toleranceButton);
+            canvasToolbar.Items.Add(unitButton);
+            canvasToolbar.Items.Add(enableScaleLabel);
 
             // add a separator
             canvasToolbar.Items.Add(separator8);
@@ -1130,14 +1128,14 @@ namespace ExtraButtons
 
             // ghx
             oldToolbar.Items.Insert(0, newdocument);
-            oldToolbar.Items.Insert(3, newghx);
+            oldToolbar.Items.Insert(3, saveGhx);
             #endregion
 
             return canvasToolbar;
         }
 
         // Set dock method
-        internal static void ao(DockStyle dockStyle, int width, int height, ToolStripLayoutStyle layoutStyle, bool check)
+        internal static void SetDock(DockStyle dockStyle, int width, int height, ToolStripLayoutStyle layoutStyle, bool check)
         {
             canvasToolbar.AutoSize = false;
             canvasToolbar.Dock = dockStyle;
