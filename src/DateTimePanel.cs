@@ -36,7 +36,7 @@ namespace ExtraButtons
             };
             // The timer is created but not started here; the caller must start it for the label to
             // update.
-            timer.Tick += new EventHandler(bb);
+            timer.Tick += new EventHandler(UpdateTimeLabel);
             return timenow;
         }
 
@@ -46,26 +46,26 @@ namespace ExtraButtons
         /// Checks run in order, so time-only wins over short date and short date over long date;
         /// with none checked the text is left unchanged.
         /// </summary>
-        internal static void bb(object sender, EventArgs e)
+        internal static void UpdateTimeLabel(object sender, EventArgs e)
         {
             if (ExtraButton.timeonly.Checked == true)
             {
-                string ext = " " + DateTime.Now.ToLongTimeString() + " ";
-                timenow.Text = ext;
+                string time = " " + DateTime.Now.ToLongTimeString() + " ";
+                timenow.Text = time;
             }
             else if (ExtraButton.shortdate.Checked == true)
             {
                 // Date goes on the first line and time on the second, each padded with spaces so
                 // the label has a margin.
-                string ext = "  " + DateTime.Now.ToShortDateString();
-                string ext1 = " " + DateTime.Now.ToLongTimeString() + " ";
-                timenow.Text = ext + "\n" + ext1;
+                string date = "  " + DateTime.Now.ToShortDateString();
+                string time = " " + DateTime.Now.ToLongTimeString() + " ";
+                timenow.Text = date + "\n" + time;
             }
             else if (ExtraButton.longdate.Checked == true)
             {
-                string ext = "  " + DateTime.Now.ToLongDateString();
-                string ext1 = " " + DateTime.Now.ToLongTimeString() + " ";
-                timenow.Text = ext + "\n" + ext1;
+                string date = "  " + DateTime.Now.ToLongDateString();
+                string time = " " + DateTime.Now.ToLongTimeString() + " ";
+                timenow.Text = date + "\n" + time;
             }
         }
     }

@@ -39,7 +39,7 @@ namespace ExtraButtons
             {
                 Instances.ActiveCanvas.DocumentChanged += ActiveCanvas_DocumentChanged;
             }
-            else DoingSomethingFirst(_editor);
+            else SetupEditor(_editor);
         }
 
         private void ActiveCanvas_DocumentChanged(GH_Canvas sender, GH_CanvasDocumentChangedEventArgs e)
@@ -53,11 +53,10 @@ namespace ExtraButtons
             {
                 return;
             }
-            else DoingSomethingFirst(_editor);
+            else SetupEditor(_editor);
         }
-        private void DoingSomethingFirst(GH_DocumentEditor editor)
+        private void SetupEditor(GH_DocumentEditor editor)
         {
-            GH_Canvas Canvas = Instances.ActiveCanvas;
             RemoteControlPanel rcppanel = new RemoteControlPanel();
             // The starting width of 300 also becomes the initial text of the width box.
             rcppanel.Width = 300;
@@ -92,12 +91,12 @@ namespace ExtraButtons
 
             // After the three removals, the item that was fourth is now at index 0. It is taken to
             // be the edit toggle button.
-            ToolStripButton editpanel = (ToolStripButton)toolstrip.Items[0];
+            ToolStripButton editButton = (ToolStripButton)toolstrip.Items[0];
 
 
-            RcpLayoutControl p = (RcpLayoutControl)rcppanel.Controls[0];
+            RcpLayoutControl layoutControl = (RcpLayoutControl)rcppanel.Controls[0];
 
-            p.BorderStyle = BorderStyle.Fixed3D;
+            layoutControl.BorderStyle = BorderStyle.Fixed3D;
 
 
             // The toolbar button's Checked state mirrors whether the panel is shown.
@@ -157,9 +156,9 @@ namespace ExtraButtons
 
             // In edit mode the width box replaces the title label, and the title comes back when
             // edit mode is turned off.
-            editpanel.Click += new EventHandler((object s, EventArgs e) =>
+            editButton.Click += new EventHandler((object s, EventArgs e) =>
             {
-                if (editpanel.Checked)
+                if (editButton.Checked)
                 {
                     input.Visible = true;
                     input.Enabled = true;

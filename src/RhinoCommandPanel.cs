@@ -24,19 +24,18 @@ namespace ExtraButtons
             AutoCompleteStringCollection custom = new AutoCompleteStringCollection();
             custom.AddRange(commandnames);
 
-            TextBox label = new TextBox()
+            TextBox historyBox = new TextBox()
             {
                 Width = 400
             };
-            // This box is never returned or added anywhere in the shown code; the history list
-            // only grows.
-            label.KeyDown += (s, e) =>
+            // This box is never returned or added anywhere; the history list only grows.
+            historyBox.KeyDown += (s, e) =>
             {
                 Keys key = e.KeyCode;
                 if (key == Keys.Return)
                 {
-                    history.Add(label.Text);
-                    label.Text = history[history.Count - 1];
+                    history.Add(historyBox.Text);
+                    historyBox.Text = history[history.Count - 1];
                 }
             };
 
