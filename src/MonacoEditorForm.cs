@@ -54,7 +54,7 @@ namespace ExtraButtons
         private const int HELP_PANEL_WIDTH = 400;
         private const int MAX_HELP_WIDTH = 800;
         private readonly List<string> formattableLanguages = new List<string> { "html", "css", "json", "typescript" };
-        private List<string> dataToSent = new List<string>();
+        private List<string> dataToSend = new List<string>();
         private Panel chatPanel;
         private TextBox chatInput;
         private Button sendButton;
@@ -466,12 +466,12 @@ namespace ExtraButtons
             SetDoc();
             // The list is reused between calls; ToArray takes a snapshot before it is handed to
             // the callback.
-            dataToSent.Clear();
-            dataToSent.Add(type);
-            dataToSent.Add(code);
+            dataToSend.Clear();
+            dataToSend.Add(type);
+            dataToSend.Add(code);
             using (var args = new NamedParametersEventArgs())
             {
-                args.Set("monaco_code", dataToSent.ToArray());
+                args.Set("monaco_code", dataToSend.ToArray());
                 HostUtils.ExecuteNamedCallback(ExtraButton.doc + "Monaco_Code", args);
             }
         }
@@ -836,8 +836,7 @@ namespace ExtraButtons
             if (blockEnd == -1) return codeOnly; // no closing fence
 
             // Extract and trim trailing whitespace; the start is trimmed once the label is off
-            int codeStart = blockStart + "```".Length;
-            string code = response.Substring(codeStart, blockEnd - codeStart).TrimEnd();
+            string code = response.Substring(blockContentStart, blockEnd - blockContentStart).TrimEnd();
 
             // Remove optional language label on the first line
             int firstNewline = code.IndexOf('\n');

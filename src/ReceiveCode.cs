@@ -13,7 +13,7 @@ namespace ExtraButtons
     /// </summary>
     public class ReceiveCode : GH_Component
     {
-        private string[] str = null;
+        private string[] languageAndCode = null;
         private IGH_Component comp = null;
         private bool registered = false;
 
@@ -47,10 +47,10 @@ namespace ExtraButtons
 
                 // Only an exact two-string payload is shown; anything else leaves the placeholder
                 // text.
-                if (str != null && str.Length == 2)
+                if (languageAndCode != null && languageAndCode.Length == 2)
                 {
-                    Message = str[0];
-                    DA.SetData(0, str[1]);
+                    Message = languageAndCode[0];
+                    DA.SetData(0, languageAndCode[1]);
                 }
                 else
                 {
@@ -67,12 +67,12 @@ namespace ExtraButtons
 
         private void Receive(IGH_Component component)
         {
-            string doc = GetDocumentId();
+            string docId = GetDocumentId();
             // An empty string is not null, so with no active document the callback is registered
             // under the bare "Monaco_Code" name.
-            if (doc != null)
+            if (docId != null)
             {
-                HostUtils.RegisterNamedCallback(doc + "Monaco_Code", OnCodeReceived);
+                HostUtils.RegisterNamedCallback(docId + "Monaco_Code", OnCodeReceived);
                 comp = component;
                 registered = true;
             }
@@ -101,11 +101,11 @@ namespace ExtraButtons
             // still expired.
             if (args.TryGetStrings("monaco_code", out string[] value))
             {
-                str = value;
+                languageAndCode = value;
             }
 
-            // Expiring and recomputing makes SolveInstance read the new str and push it to the
-            // output.
+            // Expiring and recomputing makes SolveInstance read the new languageAndCode and push
+            // it to the output.
             comp.ExpireSolution(true);
         }
 

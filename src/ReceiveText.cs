@@ -15,7 +15,7 @@ namespace ExtraButtons
     /// </summary>
     public class ReceiveText : GH_Component
     {
-        private String str = null;
+        private String receivedText = null;
         private bool registered = false;
         private IGH_Component comp = null;
         public ReceiveText() : base("Text Editor", "TE", "Receive text from Text Editor", "Params", "Util")
@@ -47,9 +47,9 @@ namespace ExtraButtons
                 // Registration runs again on every solve while Receive is true, so the callback
                 // name is registered repeatedly for the same document.
                 Receive(this);
-                if (str != null)
+                if (receivedText != null)
                 {
-                    DA.SetData(0, str);
+                    DA.SetData(0, receivedText);
                 }
                 else
                 {
@@ -105,7 +105,7 @@ namespace ExtraButtons
         {
             if (args.TryGetStrings("text_editor", out string[] result))
             {
-                str = result[1];
+                receivedText = result[1];
             }
             // Expires even when the key is absent, so every callback forces a fresh solve.
             comp.ExpireSolution(true);

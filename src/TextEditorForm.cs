@@ -42,7 +42,7 @@ namespace ExtraButtons
         {
             InitializeComponent();
             InitializeUI();
-            Icon = Icon.FromHandle(Resources.textedit.GetHicon()); ;
+            Icon = Icon.FromHandle(Resources.textedit.GetHicon());
 
             FormClosing += (s, e) =>
             {
